@@ -16,6 +16,12 @@ namespace Elravo.VoiceOverHelper
     /// </summary>
     public class VoiceOverSettings : INotifyPropertyChanged, IDataErrorInfo
     {
+        // values of SelectedOutputFormat; 0 is the silent placeholder file
+        public static class OutputFormat
+        {
+            public const int TextToSpeech = 1;
+        }
+
         private int mSelectedOutputFormat;
         private string mVoiceOverFileNameFormatDefault;
         private string mAssetReferencePropertyName;

@@ -185,9 +185,10 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                         int bitrate = BitConverter.ToInt32(new[] { buffer[28], buffer[29], buffer[30], buffer[31] }, 0) * 8;
                         if (bitrate == 0)
                             throw new Exception("bitrate 0");
-                        // Length in milliseconds is the bit count after an 8-byte offset divided
-                        // by the bit rate, e.g. 1,411,208 bytes at 1,411,200 bit/s gives 8000 ms.
-                        currentRow.Duration += ((double)(buffer.Length - 8) * 8) / (bitrate) * 1000.0;
+                        // Length in milliseconds is the bit count of the data chunk (its size is in
+                        // bytes 40-43) divided by the bit rate, e.g. 1,411,200 bytes at 1,411,200
+                        // bit/s gives 8000 ms. The imprint tag follows the data and is not counted.
+                        currentRow.Duration += ((double)BitConverter.ToInt32(buffer, 40) * 8) / (bitrate) * 1000.0;
                     }
                     catch (Exception)
                     {
@@ -232,7 +233,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
             using (var wb = new XLWorkbook())
             {
                 IXLRange speakerValidationRange;
-                using (var sheet3 = wb.Worksheets.Add("Data Final Column", 3))
+                var sheet3 = wb.Worksheets.Add("Data Final Column", 3);
                 {
 
                     sheet3.Cell(1, 1).Value = NeedsRecordingLabel;
@@ -250,7 +251,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                 // Seeded so the report row for objects without a speaker always finds counters.
                 speakerSampleStatusMap["Unknown"] = new SampleStatus();
 
-                using (var sheet1 = wb.Worksheets.Add("VO-Texts", 1))
+                var sheet1 = wb.Worksheets.Add("VO-Texts", 1);
                 {
                     sheet1.Column(1).Width = 40;
                     sheet1.Column(2).Width = 20;
@@ -456,7 +457,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                 // loop.
                 MaxCount = flowNodes.Count + report.Count();
                 Task.SetMaxProgress(MaxCount);
-                using (var sheet2 = wb.Worksheets.Add("Report", 2))
+                var sheet2 = wb.Worksheets.Add("Report", 2);
                 {
                     CreateSheetHeader(sheet2);
                     var currentRow = 2;
