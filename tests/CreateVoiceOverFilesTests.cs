@@ -95,5 +95,59 @@ namespace Elravo.VoiceOverHelper.Tests
                 Assert.False(Directory.Exists(Path.Combine(project.Folder, "Assets")));
             }
         }
+
+        [Fact]
+        public void TheSheetKeepsARecordedStatusFlagsAChangedTextAndRebuildsTheLinesStillToRecord()
+        {
+            using (var project = new TestProject())
+            {
+                project.Run("Create/Update VO-files");
+                var recordings = new[] { "Meeting_Anna_0000", "Meeting_Ben_0001" }.Select(aName => Path.Combine(project.Folder, aName + ".wav")).ToList();
+                recordings.ForEach(WaveFileHelper.CreateEmptyDummyFile);
+                project.RunTyping(string.Join("\n", recordings) + "\n", "Update VO -files from external folder");
+                using (var sheet = new XLWorkbook(project.SheetFile))
+                {
+                    sheet.Worksheet(1).Cell(4, 2).Value = "Anna (recorded)";
+                    sheet.Worksheet(1).Cell(6, 2).Value = "Someone";
+                    sheet.Save();
+                }
+                project.EditProject(aProject => aProject["Objects"].First(aObject => (int)aObject["Id"] == 0x32)["Properties"]["Text"] = "Morning, Anna.");
+
+                Assert.Contains("[Warning] Out-of-sync voice-over asset. Imprinted text does not match the objects(\"DFr_Meeting_2\") text.", project.Run("Create/Update VO-files"));
+
+                using (var sheet = new XLWorkbook(project.SheetFile))
+                {
+                    var lines = sheet.Worksheet(1);
+                    Assert.Equal(new[] { "Anna (recorded)", "Final" }, new[] { lines.Cell(4, 2).GetString(), lines.Cell(4, 4).GetString() });
+                    Assert.Equal(new[] { "Morning, Anna.", "Out-of-sync" }, new[] { lines.Cell(5, 3).GetString(), lines.Cell(5, 4).GetString() });
+                    Assert.Equal(new[] { "Anna", "Needs recording" }, new[] { lines.Cell(6, 2).GetString(), lines.Cell(6, 4).GetString() });
+                }
+            }
+        }
+
+        [Fact]
+        public void TextToSpeechSpeaksEachLineIntoItsFile()
+        {
+            using (var project = new TestProject())
+            {
+                project.EditSettings(aSettings => aSettings["SelectedOutputFormat"] = 1);
+
+                Assert.Contains("Writing TextToSpeech sample for DialogueFragment DFr_Meeting_2 Ben", project.Run("Create/Update VO-files"));
+
+                var longLine = File.ReadAllBytes(project.AssetFile("Meeting_Ben_0001"));
+                Assert.Equal(new[] { 1, 22050, 16 }, new[] { BitConverter.ToInt16(longLine, 22), BitConverter.ToInt32(longLine, 24), BitConverter.ToInt16(longLine, 34) });
+                Assert.True(WaveFileHelper.ReadElravoMetadata(project.AssetFile("Meeting_Ben_0001"), out var text, out _));
+                Assert.Equal("Morning, Anna. The sea was calm, so we were done before sunrise.", text);
+                var shortLine = File.ReadAllBytes(project.AssetFile("Harbour_Meeting"));
+                Assert.True(BitConverter.ToInt32(shortLine, 40) * 2 < BitConverter.ToInt32(longLine, 40));
+                Assert.Equal("Meeting_Ben_0001", (string)project.Object(project.AssetIdOf(0x32))["Properties"]["DisplayName"]);
+
+                using (var sheet = new XLWorkbook(project.SheetFile))
+                {
+                    Assert.Equal("Ben", sheet.Worksheet("Report").Cell(3, 1).GetString());
+                    Assert.Equal(TimeSpan.FromMilliseconds(Math.Round(BitConverter.ToInt32(longLine, 40) / 44.1)), sheet.Worksheet("Report").Cell(3, 3).GetValue<TimeSpan>());
+                }
+            }
+        }
     }
 }

@@ -76,7 +76,10 @@ namespace Elravo.Api
                 var key = FindKey(aName);
                 if (key == null)
                 {
-                    return null;
+                    // "Speaker.DisplayName": a property of the referenced object
+                    var dot = aName.IndexOf('.');
+                    var reference = dot > 0 ? this[aName.Substring(0, dot)] as ObjectProxy : null;
+                    return reference == null ? null : reference[aName.Substring(dot + 1)];
                 }
 
                 var value = Data.Properties[key];

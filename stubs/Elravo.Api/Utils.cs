@@ -47,9 +47,18 @@ namespace Elravo.Utils.StaticUtils
             return (aText == null || aText.Length <= aMaxLength) ? aText : aText.Substring(0, aMaxLength);
         }
 
+        // the first letter of each word upper case, the others as they are
         public static string ToTitleCase(string aText)
         {
-            return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(aText);
+            var chars = aText.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                if (i == 0 || !char.IsLetterOrDigit(chars[i - 1]))
+                {
+                    chars[i] = char.ToUpperInvariant(chars[i]);
+                }
+            }
+            return new string(chars);
         }
 
         // aCompatibility also folds compatibility forms (e.g. ligatures); aReplacements maps
