@@ -38,9 +38,6 @@ namespace Elravo.Api.Plugins
 
     public class AsyncTask
     {
-        private int mMaxProgress;
-        private int mProgress;
-
         public AsyncTask(MacroCommandDescriptor aDescriptor, List<ObjectProxy> aSelection)
         {
         }
@@ -60,14 +57,13 @@ namespace Elravo.Api.Plugins
             Console.WriteLine("[" + aType + "] " + aText);
         }
 
+        // the console shows no progress bar
         public void SetMaxProgress(int aMax)
         {
-            mMaxProgress = aMax;
         }
 
         public void SetProgress(int aProgress)
         {
-            mProgress = Math.Min(aProgress, mMaxProgress);
         }
     }
 
