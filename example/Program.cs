@@ -1,7 +1,6 @@
 // The host's part and no more: opens a project folder, loads the plugin into it, and runs a menu
 // entry, a journey or a paste, as elravo:draft would (see README.md).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Elravo.Api;

@@ -60,7 +60,7 @@ namespace Elravo.VoiceOverHelper.Tests
                 project.Run("Create/Update VO-files");
                 Assert.Contains("Created/updated 0 files; Updated object names 0; unchanged 5", project.Run("Create/Update VO-files"));
 
-                project.EditProject(aProject => aProject["Objects"].First(aObject => (int)aObject["Id"] == 0x32)["Properties"]["Text"] = "Morning, Anna.");
+                project.EditProject(aProject => TestProject.Object(aProject, 0x32)["Properties"]["Text"] = "Morning, Anna.");
                 var output = project.Run("Create/Update VO-files");
 
                 Assert.Contains("Created/updated 1 files; Updated object names 0; unchanged 4", output);
@@ -102,8 +102,7 @@ namespace Elravo.VoiceOverHelper.Tests
             using (var project = new TestProject())
             {
                 project.Run("Create/Update VO-files");
-                var recordings = new[] { "Meeting_Anna_0000", "Meeting_Ben_0001" }.Select(aName => Path.Combine(project.Folder, aName + ".wav")).ToList();
-                recordings.ForEach(WaveFileHelper.CreateEmptyDummyFile);
+                var recordings = project.WriteRecordings("Meeting_Anna_0000", "Meeting_Ben_0001");
                 project.RunTyping(string.Join("\n", recordings) + "\n", "Update VO -files from external folder");
                 using (var sheet = new XLWorkbook(project.SheetFile))
                 {
@@ -111,7 +110,7 @@ namespace Elravo.VoiceOverHelper.Tests
                     sheet.Worksheet(1).Cell(6, 2).Value = "Someone";
                     sheet.Save();
                 }
-                project.EditProject(aProject => aProject["Objects"].First(aObject => (int)aObject["Id"] == 0x32)["Properties"]["Text"] = "Morning, Anna.");
+                project.EditProject(aProject => TestProject.Object(aProject, 0x32)["Properties"]["Text"] = "Morning, Anna.");
 
                 Assert.Contains("[Warning] Out-of-sync voice-over asset. Imprinted text does not match the objects(\"DFr_Meeting_2\") text.", project.Run("Create/Update VO-files"));
 

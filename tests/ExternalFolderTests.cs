@@ -33,8 +33,7 @@ namespace Elravo.VoiceOverHelper.Tests
             using (var project = new TestProject())
             {
                 project.Run("Create/Update VO-files");
-                var recordings = new[] { "Meeting_Anna_0000", "Meeting_Ben_0001", "Stranger" }.Select(aName => Path.Combine(project.Folder, aName + ".wav")).ToList();
-                recordings.ForEach(WaveFileHelper.CreateEmptyDummyFile);
+                var recordings = project.WriteRecordings("Meeting_Anna_0000", "Meeting_Ben_0001", "Stranger");
 
                 Assert.DoesNotContain("Updating", project.RunTyping("\n", "Update VO -files from external folder"));
                 var output = project.RunTyping(string.Join("\n", recordings) + "\n", "Update VO -files from external folder");

@@ -19,7 +19,7 @@ namespace Elravo.VoiceOverHelper.Tests
                 project.Run("Create/Update VO-files");
                 var asset = project.AssetIdOf(0x31);
                 // an object of a type without VO-files keeps its reference
-                project.EditProject(aProject => aProject["Objects"].First(aObject => (int)aObject["Id"] == 0x10)["Properties"]["VoiceOver.Asset"] = project.Object(0x31)["Properties"]["VoiceOver.Asset"]);
+                project.EditProject(aProject => TestProject.Object(aProject, 0x10)["Properties"]["VoiceOver.Asset"] = project.Object(0x31)["Properties"]["VoiceOver.Asset"]);
 
                 var pasted = project.Run("paste", "0x30", "0x31", "0x10").Trim().Split(' ', ',').Where(aWord => aWord.StartsWith("0x")).Select(aId => ulong.Parse(aId.Substring(2), System.Globalization.NumberStyles.HexNumber)).ToList();
                 Assert.Equal(0UL, project.AssetIdOf(pasted[0]));

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Elravo.Api;
 using Elravo.VoiceOverHelper.Example;
+using Elravo.VoiceOverHelper.Shared;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -53,7 +55,12 @@ namespace Elravo.VoiceOverHelper.Tests
 
         public JObject Object(ulong aId)
         {
-            return (JObject)JObject.Parse(File.ReadAllText(ProjectFile))["Objects"].First(aObject => (ulong)aObject["Id"] == aId);
+            return Object(JObject.Parse(File.ReadAllText(ProjectFile)), aId);
+        }
+
+        public static JObject Object(JObject aProject, ulong aId)
+        {
+            return (JObject)aProject["Objects"].First(aObject => (ulong)aObject["Id"] == aId);
         }
 
         public ulong AssetIdOf(ulong aId)
@@ -67,6 +74,14 @@ namespace Elravo.VoiceOverHelper.Tests
             var project = JObject.Parse(File.ReadAllText(ProjectFile));
             aEdit(project);
             File.WriteAllText(ProjectFile, project.ToString());
+        }
+
+        // placeholder files standing for recordings, in the project folder
+        public List<string> WriteRecordings(params string[] aNames)
+        {
+            var recordings = aNames.Select(aName => Path.Combine(Folder, aName + ".wav")).ToList();
+            recordings.ForEach(WaveFileHelper.CreateEmptyDummyFile);
+            return recordings;
         }
 
         // runs the example with these arguments after the project folder; aInput is typed into dialogs

@@ -11,7 +11,6 @@ using Elravo.Api.Data;
 using Elravo.Api.Plugins;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Newtonsoft.Json.Linq;
 
 namespace Elravo.Api
 {
@@ -87,6 +86,16 @@ namespace Elravo.Api
         {
             var data = mProject.Objects.FirstOrDefault(aObject => aObject.Id == aId);
             return (aId == 0 || data == null) ? null : new ObjectProxy(this, data);
+        }
+
+        private ulong NextId()
+        {
+            return mProject.Objects.Max(aObject => aObject.Id) + 1;
+        }
+
+        private PartitionData FindPartition(Guid aId)
+        {
+            return mProject.Partitions.First(aPartition => aPartition.Id == aId);
         }
 
         internal List<ObjectProxy> GetChildren(ObjectProxy aParent)
@@ -178,7 +187,7 @@ namespace Elravo.Api
             var isAudio = new[] { ".wav", ".mp3", ".ogg" }.Contains(Path.GetExtension(aFile).ToLowerInvariant());
             var data = new ObjectData()
             {
-                Id = mProject.Objects.Max(aObject => aObject.Id) + 1,
+                Id = NextId(),
                 Type = ObjectType.Asset,
                 Parent = aFolder.Id
             };
@@ -213,7 +222,7 @@ namespace Elravo.Api
                 else
                 {
                     data = JsonConvert.DeserializeObject<ObjectData>(JsonConvert.SerializeObject(data, sJsonSettings), sJsonSettings);
-                    data.Id = mProject.Objects.Max(aObject => aObject.Id) + 1;
+                    data.Id = NextId();
                 }
                 data.Parent = aTarget.Id;
                 data.Partition = Guid.Empty;
@@ -225,7 +234,7 @@ namespace Elravo.Api
 
         public PartitionInfo GetPartitionInfo(Guid aId)
         {
-            var partition = mProject.Partitions.First(aPartition => aPartition.Id == aId);
+            var partition = FindPartition(aId);
             return new PartitionInfo()
             {
                 DisplayName = partition.DisplayName,
@@ -240,7 +249,7 @@ namespace Elravo.Api
             aFailed = new Dictionary<Guid, Exception>();
             foreach (var id in aObjects.Select(aObject => aObject.GetPartitionId()).Distinct())
             {
-                var partition = mProject.Partitions.First(aPartition => aPartition.Id == id);
+                var partition = FindPartition(id);
                 if (!string.IsNullOrEmpty(partition.ClaimedBy) && partition.ClaimedBy != mProject.User)
                 {
                     aFailed[id] = new InvalidOperationException("Partition \"" + partition.DisplayName + "\" is claimed by " + partition.ClaimedBy);
