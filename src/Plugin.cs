@@ -104,13 +104,11 @@ namespace Elravo.VoiceOverHelper
 
             try
             {
-                // Write failures are swallowed, so a settings save can fail with no message to the
-                // user.
                 File.WriteAllText(settingsFilename, JsonConvert.SerializeObject(Settings, Formatting.Indented));
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                DumpException(e, "The settings could not be saved to \"{0}\"", settingsFilename);
             }
         }
 
@@ -153,9 +151,8 @@ namespace Elravo.VoiceOverHelper
                 // so roughly once a minute. Runs shorter than 60 polls print nothing here.
                 if (timeOut % 60 == 0)
                 {
-                    // Rounds up to whole minutes for the message. Example: timeOut 120 shows (120
-                    // + 60) / 60 = 3.
-                    aTask.AddMessage(string.Format("Waiting for asset import to complete... Timeout in {0} minutes", (timeOut + 60) / 60), EntryType.Message);
+                    // Whole minutes left, e.g. timeOut 120 shows 2.
+                    aTask.AddMessage(string.Format("Waiting for asset import to complete... Timeout in {0} minutes", timeOut / 60), EntryType.Message);
                 }
 
                 if (elravo.Models.Assets.Manager.AssetManager.IsClean(partitions, false))
@@ -583,10 +580,9 @@ namespace Elravo.VoiceOverHelper
                         assetCount++;
 
                         var sourceFilename = (string)child["AbsoluteFilePath"];
-                        // The extension is always .wav whatever the source format. Same-named
-                        // assets overwrite each other in the target, since File.Copy is called
-                        // with overwrite true.
-                        var targetFilename = Settings.LastUsedExportPath + "\\" + child.GetTechnicalName() + ".wav";
+                        // The copy keeps the source file's extension. Same-named assets overwrite
+                        // each other in the target, since File.Copy is called with overwrite true.
+                        var targetFilename = Settings.LastUsedExportPath + "\\" + child.GetTechnicalName() + Path.GetExtension(sourceFilename);
 
                         aTask.AddMessage($"Copy VO-file from \"{sourceFilename}\" to \"{targetFilename}\"", EntryType.Message);
                         File.Copy(sourceFilename, targetFilename, true);
@@ -738,6 +734,7 @@ namespace Elravo.VoiceOverHelper
                 WaitForAssets(updatedAssetsCount, task);
 
                 aTask.AddMessage("Plugin finished!", EntryType.Message);
+                return true;
             }
             catch (Exception e)
             {
@@ -745,8 +742,7 @@ namespace Elravo.VoiceOverHelper
                 ApplicationManifest.GetLogger().DumpException(e, "Processing failed");
             }
 
-            // Always returns false, even after success, and exceptions are logged here instead of
-            // being rethrown.
+            // Exceptions are logged here instead of being rethrown.
             return false;
         }
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
 using Elravo.VoiceOverHelper.Shared;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Elravo.VoiceOverHelper.Tests
@@ -34,6 +35,18 @@ namespace Elravo.VoiceOverHelper.Tests
             {
                 project.Run("Create/Update VO-files");
                 var recordings = project.WriteRecordings("Meeting_Anna_0000", "Meeting_Ben_0001", "Stranger");
+                // a new speaker's line that has no VO-file yet still gets its report row
+                project.EditProject(aProject =>
+                {
+                    var speaker = TestProject.Object(aProject, 0x11).DeepClone();
+                    speaker["Id"] = 0x50;
+                    speaker["Properties"]["DisplayName"] = "Cleo";
+                    var line = TestProject.Object(aProject, 0x32).DeepClone();
+                    line["Id"] = 0x51;
+                    line["Properties"]["Speaker"]["Ref"] = 0x50;
+                    line["Properties"]["VoiceOver.Asset"]["Ref"] = 0;
+                    ((JArray)aProject["Objects"]).Add(new[] { speaker, line });
+                });
 
                 Assert.DoesNotContain("Updating", project.RunTyping("\n", "Update VO -files from external folder"));
                 var output = project.RunTyping(string.Join("\n", recordings) + "\n", "Update VO -files from external folder");
@@ -47,6 +60,7 @@ namespace Elravo.VoiceOverHelper.Tests
                 using (var sheet = new XLWorkbook(project.SheetFile))
                 {
                     Assert.Equal(new[] { "Needs recording", "Needs recording", "Final", "Final", "Needs recording" }, Enumerable.Range(2, 5).Select(aRow => sheet.Worksheet(1).Cell(aRow, 4).GetString()));
+                    Assert.Equal(new[] { "Cleo", "12", "1", "0", "0", "0" }, new[] { 1, 2, 4, 5, 6, 7 }.Select(aColumn => sheet.Worksheet("Report").Cell(4, aColumn).GetString()));
                 }
             }
         }

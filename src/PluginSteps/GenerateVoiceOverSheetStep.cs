@@ -109,9 +109,14 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                                 string id = dataWorksheet.Cell(row, 5).GetString();
                                 string final = dataWorksheet.Cell(row, 4).GetString();
                                 LocalizationRowEntry entry = new LocalizationRowEntry { Final = final, Header = header, Id = id, SampleFile = sampeleFile, Text = text };
-                                // A repeated id or a malformed one throws, and the catch below
-                                // then drops every row not read yet.
-                                aLockState.Add(entry.ObjectId, entry);
+                                try
+                                {
+                                    aLockState.Add(entry.ObjectId, entry);
+                                }
+                                catch (Exception)
+                                {
+                                    // a repeated or malformed id skips only this row
+                                }
                             }
                         }
                     }
@@ -336,8 +341,9 @@ namespace Elravo.VoiceOverHelper.PluginSteps
 
                                     // The status is counted under the speaker name from the
                                     // previous sheet, which must match the report's display name
-                                    // for the count to appear.
-                                    var currentSampleStatusMap = CurrentSpeakerSampleStatus(string.IsNullOrEmpty(localizedSampleData.Header) ? "Unknown" : localizedSampleData.Header, speakerSampleStatusMap);
+                                    // for the count to appear; a node without a Speaker property
+                                    // counts under "Unknown" as in the report.
+                                    var currentSampleStatusMap = CurrentSpeakerSampleStatus(string.IsNullOrEmpty(localizedSampleData.Header) || !entry.Node.HasProperty("Speaker") ? "Unknown" : localizedSampleData.Header, speakerSampleStatusMap);
                                     currentSampleStatusMap[sampleStatus] = currentSampleStatusMap[sampleStatus] + 1;
                                 }
                                 else
@@ -364,9 +370,10 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                                     else
                                     {
                                         // Without a Speaker property the node's own display name
-                                        // is used as the speaker.
+                                        // is shown, and the status is counted under "Unknown" as in
+                                        // the report.
                                         name = (string)entry.Node["DisplayName"];
-                                        speakerKeyName = name;
+                                        speakerKeyName = "Unknown";
                                     }
                                     sheet1.Cell(currentRow, 2).Value = name;
                                     sheet1.Cell(currentRow, 3).Value = entry.Node["Text"];
@@ -520,11 +527,11 @@ namespace Elravo.VoiceOverHelper.PluginSteps
             // more show wrapped.
             aSheet.Cell(aCurrentRow, 3).Value = (TimeSpan.FromMilliseconds(aRowData.Duration)).ToString(@"hh\:mm\:ss\.fff");
             aSheet.Cell(aCurrentRow, 4).Value = aRowData.ObjectCount;
-            // Throws if a report speaker name was never counted on the line sheet, for example a
-            // name that only appears in aSourceMap.
-            aSheet.Cell(aCurrentRow, 5).Value = aSpeakerSampleStatusMap[aRowData.Speaker][FinalLabel];
-            aSheet.Cell(aCurrentRow, 6).Value = aSpeakerSampleStatusMap[aRowData.Speaker][OutOfSyncLabel];
-            aSheet.Cell(aCurrentRow, 7).Value = aSpeakerSampleStatusMap[aRowData.Speaker][NeedsRecordingLabel];
+            // A report speaker never counted on the line sheet, for example a name that only
+            // appears in aSourceMap, gets zeroed counters.
+            aSheet.Cell(aCurrentRow, 5).Value = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap)[FinalLabel];
+            aSheet.Cell(aCurrentRow, 6).Value = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap)[OutOfSyncLabel];
+            aSheet.Cell(aCurrentRow, 7).Value = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap)[NeedsRecordingLabel];
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using Elravo.Api;
 using System;
+using System.Linq;
 using TagLib;
 using System.Speech.Synthesis;
 using System.Globalization;
@@ -88,9 +89,8 @@ namespace Elravo.VoiceOverHelper.Shared
                 // Five seconds at one byte per sample gives 40000 bytes.
                 const int numSamples = 5 * 8000;
                 file.Write(numSamples); // Data size
-                // 8-bit PCM is unsigned, so zero bytes are full negative amplitude; the resulting
-                // signal stays constant with no variation.
-                byte[] zeroBuffer = new byte[numSamples]; // 5s of silence
+                // 8-bit PCM is unsigned, so silence is the midpoint 128, not zero.
+                byte[] zeroBuffer = Enumerable.Repeat((byte)128, numSamples).ToArray(); // 5s of silence
                 file.Write(zeroBuffer); // Just write silence.
 
                 // Everything was written out to the file, let's store the file-size at the correct position.
