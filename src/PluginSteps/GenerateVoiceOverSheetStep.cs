@@ -529,9 +529,10 @@ namespace Elravo.VoiceOverHelper.PluginSteps
             aSheet.Cell(aCurrentRow, 4).Value = aRowData.ObjectCount;
             // A report speaker never counted on the line sheet, for example a name that only
             // appears in aSourceMap, gets zeroed counters.
-            aSheet.Cell(aCurrentRow, 5).Value = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap)[FinalLabel];
-            aSheet.Cell(aCurrentRow, 6).Value = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap)[OutOfSyncLabel];
-            aSheet.Cell(aCurrentRow, 7).Value = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap)[NeedsRecordingLabel];
+            var sampleStatus = CurrentSpeakerSampleStatus(aRowData.Speaker, aSpeakerSampleStatusMap);
+            aSheet.Cell(aCurrentRow, 5).Value = sampleStatus[FinalLabel];
+            aSheet.Cell(aCurrentRow, 6).Value = sampleStatus[OutOfSyncLabel];
+            aSheet.Cell(aCurrentRow, 7).Value = sampleStatus[NeedsRecordingLabel];
         }
 
         /// <summary>
