@@ -22,7 +22,7 @@ namespace Elravo.VoiceOverHelper
         #region Definitions
 
         // all relevant types for VO-files
-        private static readonly System.Collections.Generic.HashSet<ObjectType> sSupportedTypes = new HashSet<ObjectType>()
+        private static readonly HashSet<ObjectType> sSupportedTypes = new HashSet<ObjectType>()
         {
             ObjectType.FlowFragment,
             ObjectType.Dialogue,
@@ -42,12 +42,12 @@ namespace Elravo.VoiceOverHelper
 
         public override string DisplayName
         {
-            get { return LocalizeStringNoFormat("Elravo.VoiceOverHelper.Plugin.DisplayName"); }
+            get { return LocalizeStringNoFormat(MelmeLix.Elravo.VoiceOverHelper.Plugin.DisplayName); }
         }
 
         public override string ContextName
         {
-            get { return LocalizeStringNoFormat("Elravo.VoiceOverHelper.Plugin.ContextName"); }
+            get { return LocalizeStringNoFormat(MelmeLix.Elravo.VoiceOverHelper.Plugin.ContextName); }
         }
 
         #endregion
@@ -91,7 +91,7 @@ namespace Elravo.VoiceOverHelper
                     Session = this.Session,
                     TargetAssetFolder = this.Session.GetSystemFolder(SystemFolderNames.Assets), 
                     SelectedOutputFormat = 0,
-                    VoiceOverSheetOutputPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + FileUtils.ToFilename((string)this.Session.GetProjectRoot()["DisplayName"]) + ".xlsx",
+                    VoiceOverSheetOutputPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + FileUtils.ToFilename((string)this.Session.GetProjectRoot()["DisplayName"]) + ".xlsx",
                     VoiceOverFileNameFormatDefault = "%ParentDisplayName%_%DisplayName%",
                     VoiceOverFileNameFormatDialogueFragment = "%ParentDisplayName%_%SpeakerDisplayName%_%ParentIndex%"
                 };
@@ -189,7 +189,7 @@ namespace Elravo.VoiceOverHelper
         public static string QueryTypeString()
         {
             var queryString = new StringBuilder();
-            foreach (var voiceOverTypes in sSupportedTypes)
+            foreach (var supportedType in sSupportedTypes)
             {
                 // A separator goes in before every entry except the first, giving "ObjectType == A
                 // || ObjectType == B ...". The order follows the HashSet enumeration.
@@ -198,13 +198,13 @@ namespace Elravo.VoiceOverHelper
                     queryString.Append(" || ");
                 }
                 queryString.Append("ObjectType == ");
-                queryString.Append(voiceOverTypes.ToString());
+                queryString.Append(supportedType.ToString());
             }
 
             return queryString.ToString();
         }
 
-        public void DumpException(System.Exception aException, string aText = null, params object[] aParams)
+        public void DumpException(Exception aException, string aText = null, params object[] aParams)
         {
             var stackTrace = Session.FormatException(aException);
 
@@ -246,7 +246,7 @@ namespace Elravo.VoiceOverHelper
                 return ret;
             }
 
-            var commandDescriptor = new MacroCommandDescriptor()
+            var createCommand = new MacroCommandDescriptor()
             {
                 RecordUndoRedo = false,
                 ModifiesData = true,
@@ -284,7 +284,7 @@ namespace Elravo.VoiceOverHelper
             };
 
             // The add order sets the submenu order: create, configuration, update, copy.
-            ret.Add(commandDescriptor);
+            ret.Add(createCommand);
             ret.Add(settingsCommand);
             ret.Add(updateFilesCommand);
             ret.Add(exportCommand);
@@ -413,7 +413,7 @@ namespace Elravo.VoiceOverHelper
         // create voice-over for all selected DialogueFragment, Dialogue or Asset objects
         private void CreateVoiceSamplesCommand(MacroCommandDescriptor aDescriptor, List<ObjectProxy> aSelectedObjects)
         {
-            var targetFolderTask = new EnrichedAsyncTask(this, aDescriptor, aSelectedObjects)
+            var createTask = new EnrichedAsyncTask(this, aDescriptor, aSelectedObjects)
             {
                 TitleLid = "Create VO-files",
                 InfoLid = "Create VO-files",
@@ -427,7 +427,7 @@ namespace Elravo.VoiceOverHelper
                 CloseProgressMode = CloseProgressMode.CloseValid
             };
 
-            Session.ExecuteTaskWithProgressDialog(targetFolderTask);
+            Session.ExecuteTaskWithProgressDialog(createTask);
         }
 
         #endregion
@@ -502,7 +502,7 @@ namespace Elravo.VoiceOverHelper
 
         private void ExportVoiceOverAssets(MacroCommandDescriptor aDescriptor, List<ObjectProxy> aSelectedObjects)
         {
-            var dialog = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog()
+            var dialog = new CommonOpenFileDialog()
             {
                 Title = "Choose folder for copied VO-files",
                 IsFolderPicker = true,
@@ -606,7 +606,7 @@ namespace Elravo.VoiceOverHelper
 
         private void UpdateFilesFromFolderCommand(MacroCommandDescriptor aDescriptor, List<ObjectProxy> aSelectedObjects)
         {
-            var dialog = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog()
+            var dialog = new CommonOpenFileDialog()
             {
                 Title = "Choose files for updating existing VO-files",
                 IsFolderPicker = false,
@@ -644,7 +644,7 @@ namespace Elravo.VoiceOverHelper
             // come from one folder anyway.
             this.Settings.LastUsedReimportPath = Path.GetDirectoryName(importFiles[0]);
 
-            var targetFolderTask = new EnrichedAsyncTask(this, aDescriptor, aSelectedObjects)
+            var updateTask = new EnrichedAsyncTask(this, aDescriptor, aSelectedObjects)
             {
                 TitleLid = "Update voice-over assets from folder",
                 InfoLid = "Update voice-over assets from folder",
@@ -660,7 +660,7 @@ namespace Elravo.VoiceOverHelper
                 UserData = importFiles
             };
 
-            Session.ExecuteTaskWithProgressDialog(targetFolderTask);
+            Session.ExecuteTaskWithProgressDialog(updateTask);
         }
 
 
