@@ -93,22 +93,22 @@ namespace Elravo.VoiceOverHelper.PluginSteps
             {
                 try
                 {
-                    ChunkedMemoryStream stream = Elravo.Utils.StaticUtils.FileUtils.ReadFileIntoMemoryStream(Settings.VoiceOverSheetOutputPath);
+                    ChunkedMemoryStream stream = FileUtils.ReadFileIntoMemoryStream(Settings.VoiceOverSheetOutputPath);
                     using (var wb = new XLWorkbook(stream))
                     {
                         IXLWorksheet dataWorksheet = wb.Worksheet(1);
                         // The header row is skipped, and the loop stops one row short of
                         // RowCount().
-                        for (int row = 2; row < wb.Worksheet(1).RowCount(); row++)
+                        for (int row = 2; row < dataWorksheet.RowCount(); row++)
                         {
                             if (!dataWorksheet.Cell(row, 4).IsEmpty())
                             {
-                                string sampeleFile = dataWorksheet.Cell(row, 1).GetString();
+                                string sampleFile = dataWorksheet.Cell(row, 1).GetString();
                                 string header = dataWorksheet.Cell(row, 2).GetString();
                                 string text = dataWorksheet.Cell(row, 3).GetString();
                                 string id = dataWorksheet.Cell(row, 5).GetString();
                                 string final = dataWorksheet.Cell(row, 4).GetString();
-                                LocalizationRowEntry entry = new LocalizationRowEntry { Final = final, Header = header, Id = id, SampleFile = sampeleFile, Text = text };
+                                LocalizationRowEntry entry = new LocalizationRowEntry { Final = final, Header = header, Id = id, SampleFile = sampleFile, Text = text };
                                 try
                                 {
                                     aLockState.Add(entry.ObjectId, entry);
@@ -184,10 +184,10 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                     var file = audioRef["AbsoluteFilePath"] as string;
                     try
                     {
-                        byte[] buffer = System.IO.File.ReadAllBytes(file);
+                        byte[] buffer = File.ReadAllBytes(file);
                         // Bytes 28-31 of a WAV header hold the byte rate; multiplying by 8 turns
                         // it into bits per second.
-                        int bitrate = BitConverter.ToInt32(new[] { buffer[28], buffer[29], buffer[30], buffer[31] }, 0) * 8;
+                        int bitrate = BitConverter.ToInt32(buffer, 28) * 8;
                         if (bitrate == 0)
                             throw new Exception("bitrate 0");
                         // Length in milliseconds is the bit count of the data chunk (its size is in
@@ -211,9 +211,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
 
             // Ordering by display name lets two speaker ids with the same name appear as separate
             // rows.
-            var report2 = report.Values.OrderBy(a => a.Speaker);
-
-            return report2.ToList();
+            return report.Values.OrderBy(a => a.Speaker).ToList();
         }
 
         /// <summary>
@@ -237,7 +235,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
 
             using (var wb = new XLWorkbook())
             {
-                IXLRange speakerValidationRange;
+                IXLRange statusValidationRange;
                 var sheet3 = wb.Worksheets.Add("Data Final Column", 3);
                 {
 
@@ -245,7 +243,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                     sheet3.Cell(2, 1).Value = OutOfSyncLabel;
                     sheet3.Cell(3, 1).Value = FinalLabel;
                     // Cells A1:A3 of the third sheet supply the status dropdown for every row.
-                    speakerValidationRange = wb.Worksheet(3).Range(wb.Worksheet(3).Cell(1, 1).Address, wb.Worksheet(3).Cell(3, 1).Address);
+                    statusValidationRange = wb.Worksheet(3).Range(wb.Worksheet(3).Cell(1, 1).Address, wb.Worksheet(3).Cell(3, 1).Address);
                 }
 
                 int MaxCount = flowNodes.Count();
@@ -311,16 +309,16 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                                     sheet1.Cell(currentRow, 3).Value = (string)entry.Node["Text"];
                                     sheet1.Cell(currentRow, 5).Value = localizedSampleData.Id;
 
-                                    sheet1.Cell(currentRow, 4).SetDataValidation().List(speakerValidationRange);
+                                    sheet1.Cell(currentRow, 4).SetDataValidation().List(statusValidationRange);
                                     sheet1.Cell(currentRow, 4).SetDataValidation().IgnoreBlanks = true;
                                     sheet1.Cell(currentRow, 4).SetDataValidation().InCellDropdown = true;
 
                                     var normalizedReferenceText = StringUtils.NormalizeNewLines((string)entry.Node["Text"], true);
                                     var assetFilePath = asset["AbsoluteFilePath"] as string;
-                                    bool hasElravoMetaData;
+                                    bool isDummyFile;
                                     string assetReferenceText;
                                     string sampleStatus;
-                                    if (WaveFileHelper.ReadElravoMetadata(assetFilePath, out assetReferenceText, out hasElravoMetaData))
+                                    if (WaveFileHelper.ReadElravoMetadata(assetFilePath, out assetReferenceText, out isDummyFile))
                                     {
                                         // Line breaks are normalised on both sides so that a
                                         // difference in newline style alone does not mark a line
@@ -381,7 +379,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
 
                                     //Add data validation from a range in the same workbook
 
-                                    sheet1.Cell(currentRow, 4).SetDataValidation().List(speakerValidationRange);
+                                    sheet1.Cell(currentRow, 4).SetDataValidation().List(statusValidationRange);
                                     sheet1.Cell(currentRow, 4).SetDataValidation().IgnoreBlanks = true;
                                     sheet1.Cell(currentRow, 4).SetDataValidation().InCellDropdown = true;
 
@@ -410,7 +408,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                                 // Remembers the row of each written node so later "previous line"
                                 // cells can link to it.
                                 resultTable[entry.Node] = currentRow;
-                                // Prerquesite: the flow is flattened conserving the entry point of the dialogue (excel sheet wouldlabelget overloaded otherwise) => we need to print out all the parent        
+                                // Prerequisite: the flow is flattened conserving the entry point of the dialogue (excel sheet would get overloaded otherwise) => we need to print out all the parent        
                                 var currentResolvedObjects = new List<ObjectProxy>();
                                 HashSet<ObjectProxy> touched = new HashSet<ObjectProxy>();
                                 GetResolvedParents(entry.Node, currentResolvedObjects, touched);

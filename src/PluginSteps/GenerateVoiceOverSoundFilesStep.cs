@@ -138,9 +138,9 @@ namespace Elravo.VoiceOverHelper.PluginSteps
         }
 
         /// <summary>
-        /// Writes a wav into aTemporaryPath for each object whose asset is missing, unreadable as a
-        /// wav, or has stale localization text. Objects whose imprint matches, and non-localization
-        /// assets, are only renamed or reported.
+        /// Writes a wav into aTemporaryPath for each object whose asset is missing, or is a generated
+        /// dummy with stale text. Objects whose imprint matches, and other assets, are only renamed
+        /// or reported; assets whose imprint cannot be read are left alone.
         /// </summary>
         public bool CreateVoiceOvers(string aTemporaryPath)
         {
@@ -175,11 +175,11 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                             //validate some stuff first, prepare rename
 
                             string metaText;
-                            bool isLocAsset;
+                            bool isDummyFile;
                             // When the metadata cannot be read, the object is skipped entirely,
                             // with no new file and no count, so an unreadable existing asset is
                             // never overwritten.
-                            if (WaveFileHelper.ReadElravoMetadata(audioFilePath, out metaText, out isLocAsset))
+                            if (WaveFileHelper.ReadElravoMetadata(audioFilePath, out metaText, out isDummyFile))
                             {
                                 //check if we have the right imprint
                                 if (metaText != null)
@@ -195,11 +195,11 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                                         needsRename = true;
                                     }
 
-                                    // For localization assets a text mismatch falls out of this
+                                    // For generated dummies a text mismatch falls out of this
                                     // block and gets regenerated. For other assets a mismatch is
                                     // only warned about, since that audio is not one of these
                                     // generated dummies.
-                                    if (isLocAsset)
+                                    if (isDummyFile)
                                     {
                                         if (origText != metaText)
                                         {

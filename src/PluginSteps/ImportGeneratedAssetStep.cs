@@ -30,8 +30,7 @@ namespace Elravo.VoiceOverHelper.PluginSteps
                 FileInfo fileInfo = new FileInfo(file);
 
                 string fileName = Path.GetFileNameWithoutExtension(fileInfo.Name);
-                // This double negation skips a file only when its name is null or empty.
-                if (!string.IsNullOrEmpty(fileName) == false)
+                if (string.IsNullOrEmpty(fileName))
                     continue;
 
                 ObjectProxy existingAsset;
