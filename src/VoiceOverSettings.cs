@@ -200,14 +200,14 @@ namespace Elravo.VoiceOverHelper
 
                     // Tags are written as %name% pairs, so a valid pattern has an even count;
                     // "%A%_%B%" gives 4.
-                    int i = nameToCheck.CountSubstrings("%");
+                    int percentCount = nameToCheck.CountSubstrings("%");
                     if (string.IsNullOrEmpty(nameToCheck))
                     {
                         mLastError = "Invalid format. Cannot be empty.";
-                    } else if (i == 0)
+                    } else if (percentCount == 0)
                     {
                         mLastError = "Invalid format. Name without format tag will be the same over all generated files.";
-                    }else if(i%2 != 0)
+                    }else if(percentCount%2 != 0)
                     {
                         mLastError = "Invalid format. Missing %.";
                     }else

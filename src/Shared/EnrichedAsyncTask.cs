@@ -34,9 +34,8 @@ namespace Elravo.VoiceOverHelper.Shared
         /// <returns>false if any partition failed to claim</returns>
         public bool TryToClaimObjects(IEnumerable<ObjectProxy> aObjects)
         {
-            // These two are replaced by the out arguments of ClaimPartitions.
-            List<Guid> claimedPartitions = new List<Guid>();
-            Dictionary<Guid, Exception> claimFailedPartitions = new Dictionary<Guid, Exception>();
+            List<Guid> claimedPartitions;
+            Dictionary<Guid, Exception> claimFailedPartitions;
 
             // Keeps one object per partition, and only for partitions this user does not already
             // hold, so each partition is claimed at most once. With three objects in partition A,
@@ -45,13 +44,13 @@ namespace Elravo.VoiceOverHelper.Shared
             Dictionary<Guid, ObjectProxy> onePerPartition = new Dictionary<Guid, ObjectProxy>();
             foreach (ObjectProxy obj in aObjects)
             {
-                Guid claimedPartitionId = obj.GetPartitionId();
-                if (onePerPartition.ContainsKey(claimedPartitionId))
+                Guid partitionId = obj.GetPartitionId();
+                if (onePerPartition.ContainsKey(partitionId))
                     continue;
 
-                PartitionInfo info = Session.GetPartitionInfo(claimedPartitionId);
+                PartitionInfo info = Session.GetPartitionInfo(partitionId);
                 if (info.IsClaimedByMe == false)
-                    onePerPartition[claimedPartitionId] = obj;
+                    onePerPartition[partitionId] = obj;
             }
 
             Session.ClaimPartitions(onePerPartition.Values, string.Empty, out claimedPartitions, out claimFailedPartitions);

@@ -8,8 +8,6 @@ using Elravo.Api;
 using Elravo.Api.Plugins;
 using System.IO;
 
-using IStringUtils = Elravo.Utils.StaticUtils.StringUtils;
-
 namespace Elravo.VoiceOverHelper.Shared
 {
     /// <summary>
@@ -80,9 +78,7 @@ namespace Elravo.VoiceOverHelper.Shared
                         else if (BuiltInFormatVars.Contains(lowerVarName))
                         {
                             // "Id" is read with the original casing of varBuilder and written in
-                            // hex. For example, 255 becomes "0x FF" without the space, that is
-                            // "0xFF". ToTechnicalNameEx later turns the "0x" prefix characters
-                            // into plain letters and digits only.
+                            // hex, e.g. 255 becomes "0xFF".
                             if (lowerVarName == "id")
                                 genBuilder.Append(string.Format("0x{0:X}", aSourceObject[varBuilder]));
                             else
@@ -143,9 +139,7 @@ namespace Elravo.VoiceOverHelper.Shared
             // Every expansion, including literal text, passes through title-casing, diacritic
             // removal and character filtering. Only ASCII letters, digits and "_" can reach the
             // result.
-            var finalStr = ToTechnicalNameEx(genBuilder.ToString());
-
-            return finalStr;
+            return ToTechnicalNameEx(genBuilder.ToString());
         }
 
         /// <summary>
@@ -192,8 +186,7 @@ namespace Elravo.VoiceOverHelper.Shared
             }
 
             var result = builder.ToString();
-            // A leading digit is prefixed with "_", so "3Men" becomes "_3Men". The prefix is added
-            // even if the text already starts "_"-free digit-runs later.
+            // A leading digit is prefixed with "_", so "3Men" becomes "_3Men".
             if (result.Length > 0 && Char.IsDigit(result[0]))
                 return "_" + result;
             return result;
@@ -326,7 +319,7 @@ namespace Elravo.VoiceOverHelper.Shared
                 {
                     // speakerTechnicalName
                     var speaker = aSourceObject["Speaker"] as ObjectProxy;
-                    aFinalName.Append(speaker != null ? IStringUtils.LimitString(speaker.GetTechnicalName(), MaxVarResultLength) : NoSpeakerValue);
+                    aFinalName.Append(speaker != null ? StringUtils.LimitString(speaker.GetTechnicalName(), MaxVarResultLength) : NoSpeakerValue);
                 }
                 else if (aKeyword == "SpeakerId".ToLowerInvariant())
                 {
@@ -343,7 +336,7 @@ namespace Elravo.VoiceOverHelper.Shared
                     if (speaker != null)
                     {
                         var formattedDisplayName = new string(speaker.GetDisplayName().Where(a => !invalidChars.Contains(a)).ToArray());
-                        aFinalName.Append(IStringUtils.LimitString(formattedDisplayName, MaxVarResultLength));
+                        aFinalName.Append(StringUtils.LimitString(formattedDisplayName, MaxVarResultLength));
                     }
                     else
                         aFinalName.Append(NoSpeakerValue);
@@ -351,7 +344,7 @@ namespace Elravo.VoiceOverHelper.Shared
                 else if (aKeyword == "ParentTechnicalName".ToLowerInvariant())
                 {  // parentTechnicalName
                    var parent = aSourceObject.GetParent();
-                    aFinalName.Append(IStringUtils.LimitString(parent.GetTechnicalName(), MaxVarResultLength));
+                    aFinalName.Append(StringUtils.LimitString(parent.GetTechnicalName(), MaxVarResultLength));
                 }
                 else if (aKeyword == "ParentId".ToLowerInvariant())
                 {  // parentId
@@ -363,7 +356,7 @@ namespace Elravo.VoiceOverHelper.Shared
                    var parent = aSourceObject.GetParent();
                     var displayName = parent.GetDisplayName();
                     var formattedDisplayName = new string(displayName.Where(a => !invalidChars.Contains(a)).ToArray());
-                    aFinalName.Append(IStringUtils.LimitString(formattedDisplayName, MaxVarResultLength));
+                    aFinalName.Append(StringUtils.LimitString(formattedDisplayName, MaxVarResultLength));
                 }
                 else if (aKeyword == "ParentIndex".ToLowerInvariant())
                 {  //parentIndex

@@ -90,8 +90,8 @@ namespace Elravo.VoiceOverHelper.Shared
                 const int numSamples = 5 * 8000;
                 file.Write(numSamples); // Data size
                 // 8-bit PCM is unsigned, so silence is the midpoint 128, not zero.
-                byte[] zeroBuffer = Enumerable.Repeat((byte)128, numSamples).ToArray(); // 5s of silence
-                file.Write(zeroBuffer); // Just write silence.
+                byte[] silenceBuffer = Enumerable.Repeat((byte)128, numSamples).ToArray(); // 5s of silence
+                file.Write(silenceBuffer); // Just write silence.
 
                 // Everything was written out to the file, let's store the file-size at the correct position.
                 long fileLength = file.BaseStream.Position;
